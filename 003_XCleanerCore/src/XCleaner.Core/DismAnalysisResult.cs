@@ -1,0 +1,7 @@
+namespace XCleaner.Core;
+
+public sealed record DismAnalysisResult(
+    bool Success,
+    long ReclaimableBytes,
+    bool CleanupRecommended,
+    string RawOutput);
