@@ -20,6 +20,7 @@ public static class CleanupCategoryText
         CleanupCategory.ApplicationCache => "애플리케이션 캐시",
         CleanupCategory.DeliveryOptimization => "전달 최적화 캐시",
         CleanupCategory.Media => "대용량 미디어 파일",
+        CleanupCategory.AppRemnant => "프로그램 잔여 파일",
         _ => "기타"
     };
 }

@@ -9,10 +9,11 @@ public sealed record CleanupItem(
     string Description,
     bool IsDirectory);
 
-public sealed class FolderNode(string path, string name)
+public sealed class FolderNode(string path, string name, FolderNode? parent = null)
 {
     public string Path { get; } = path;
     public string Name { get; } = name;
+    public FolderNode? Parent { get; } = parent;
     public List<FolderNode> Children { get; } = [];
     public long SelfSizeBytes { get; set; }
     public int SelfFileCount { get; set; }

@@ -15,7 +15,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(codeRoot, "Cache", "Cache_Data"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Visual Studio Code의 웹 뷰 및 에디터 HTTP 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = false
@@ -24,7 +24,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(codeRoot, "CachedData"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Visual Studio Code의 V8 자바스크립트 컴파일 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = true
@@ -33,7 +33,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(codeRoot, "Code Cache", "js"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Visual Studio Code의 자바스크립트 코드 바이트코드 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = false
@@ -42,7 +42,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(codeRoot, "GPUCache"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Visual Studio Code 렌더링 GPU 셰이더 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = false
@@ -51,7 +51,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(codeRoot, "logs"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Visual Studio Code 과거 실행 로그 파일입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -73,7 +73,7 @@ public sealed class CleanupRuleSet
                         AddIfExists(rules, new CleanupRule
                         {
                             Root = cachePath,
-                            Category = CleanupCategory.DeveloperCache,
+                            Category = CleanupCategory.DevelopmentCache,
                             Description = "Visual Studio MEF 확장 컴포넌트 모델 캐시입니다.",
                             MinimumAge = TimeSpan.FromDays(7),
                             MatchDirectories = true
@@ -95,7 +95,7 @@ public sealed class CleanupRuleSet
                         AddIfExists(rules, new CleanupRule
                         {
                             Root = cachePath,
-                            Category = CleanupCategory.DeveloperCache,
+                            Category = CleanupCategory.DevelopmentCache,
                             Description = "JetBrains IDE(IntelliJ/Rider 등)의 인덱스 및 심볼 캐시입니다.",
                             MinimumAge = TimeSpan.FromDays(7),
                             MatchDirectories = true
@@ -105,7 +105,7 @@ public sealed class CleanupRuleSet
                         AddIfExists(rules, new CleanupRule
                         {
                             Root = logPath,
-                            Category = CleanupCategory.DeveloperCache,
+                            Category = CleanupCategory.DevelopmentCache,
                             Description = "JetBrains IDE(IntelliJ/Rider 등) 과거 실행 로그입니다.",
                             MinimumAge = TimeSpan.FromDays(7),
                             MatchDirectories = true
@@ -119,7 +119,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Yarn", "Cache"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Yarn 패키지 관리자 다운로드 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -129,7 +129,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "go-build"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Go 프로그래밍 언어 빌드 아티팩트 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -139,7 +139,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "pip", "cache"),
-                Category = CleanupCategory.PackageCache,
+                Category = CleanupCategory.PackageManagerCache,
                 Description = "Python pip 패키지 다운로드 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -149,7 +149,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "NuGet", "v3-cache"),
-                Category = CleanupCategory.PackageCache,
+                Category = CleanupCategory.PackageManagerCache,
                 Description = ".NET NuGet 패키지 메타데이터 및 HTTP 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(14),
                 MatchDirectories = true
@@ -163,7 +163,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(userProfile, ".cargo", "registry", "cache"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Rust Cargo 패키지 레지스트리 다운로드 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(14),
                 MatchDirectories = true
@@ -173,7 +173,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(userProfile, ".gradle", "caches", "build-cache-1"),
-                Category = CleanupCategory.DeveloperCache,
+                Category = CleanupCategory.DevelopmentCache,
                 Description = "Gradle 빌드 캐시 파일입니다.",
                 MinimumAge = TimeSpan.FromDays(14),
                 MatchDirectories = true
@@ -187,7 +187,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(appData, "npm-cache"),
-                Category = CleanupCategory.PackageCache,
+                Category = CleanupCategory.PackageManagerCache,
                 Description = "Node.js npm 패키지 다운로드 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -203,7 +203,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(appData, "Telegram Desktop", "tdata", "temp"),
-                Category = CleanupCategory.MediaCache,
+                Category = CleanupCategory.ApplicationCache,
                 Description = "Telegram 메신저의 미디어 임시 캐시 파일입니다.",
                 MinimumAge = TimeSpan.FromHours(24),
                 MatchDirectories = true
@@ -217,7 +217,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Spotify", "Storage"),
-                Category = CleanupCategory.MediaCache,
+                Category = CleanupCategory.ApplicationCache,
                 Description = "Spotify 음악 스트리밍 오프라인/재생 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = true
@@ -225,7 +225,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Spotify", "Data"),
-                Category = CleanupCategory.MediaCache,
+                Category = CleanupCategory.ApplicationCache,
                 Description = "Spotify 임시 로컬 데이터입니다.",
                 MinimumAge = TimeSpan.FromDays(3),
                 MatchDirectories = true
@@ -235,7 +235,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Steam", "htmlcache", "Cache", "Cache_Data"),
-                Category = CleanupCategory.MediaCache,
+                Category = CleanupCategory.ApplicationCache,
                 Description = "Steam 클라이언트 내장 웹 브라우저 캐시입니다.",
                 MinimumAge = TimeSpan.FromHours(24),
                 MatchDirectories = false
@@ -243,7 +243,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Steam", "htmlcache", "Code Cache", "js"),
-                Category = CleanupCategory.MediaCache,
+                Category = CleanupCategory.ApplicationCache,
                 Description = "Steam 클라이언트 내장 브라우저 자바스크립트 캐시입니다.",
                 MinimumAge = TimeSpan.FromHours(24),
                 MatchDirectories = false
@@ -259,7 +259,7 @@ public sealed class CleanupRuleSet
                 rules.Add(new CleanupRule
                 {
                     Root = downloadsPath,
-                    Category = CleanupCategory.DownloadCache,
+                    Category = CleanupCategory.SetupAndUpgradeLeftover,
                     Description = "30일 이상 지난 100MB 이상 대용량 설치/압축 패키지 파일입니다.",
                     MinimumAge = TimeSpan.FromDays(30),
                     MatchDirectories = false
@@ -279,7 +279,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "D3DSCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "DirectX 게임 및 그래픽 렌더링 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -288,7 +288,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "NVIDIA", "DXCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "NVIDIA 그래픽 드라이버 DirectX 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -297,7 +297,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "NVIDIA", "GLCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "NVIDIA 그래픽 드라이버 OpenGL/Vulkan 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -308,7 +308,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(programData, "NVIDIA Corporation", "NV_Cache"),
-                Category = CleanupCategory.GraphicsCache,
+                Category = CleanupCategory.ShaderCache,
                 Description = "NVIDIA 시스템 그래픽 연산 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -319,7 +319,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "AMD", "DxCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "AMD 그래픽 드라이버 DirectX 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -328,7 +328,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "AMD", "GLCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "AMD 그래픽 드라이버 OpenGL 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -337,7 +337,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(localAppData, "Intel", "ShaderCache"),
-            Category = CleanupCategory.GraphicsCache,
+            Category = CleanupCategory.ShaderCache,
             Description = "Intel 그래픽 드라이버 셰이더 캐시입니다.",
             MinimumAge = TimeSpan.FromDays(7),
             MatchDirectories = true
@@ -461,7 +461,7 @@ public sealed class CleanupRuleSet
                     if (RecycleBinHelper.TryQuery(drive, out long rbBytes, out long rbCount) && rbBytes > 0)
                     {
                         var rbItem = new CleanupItem(
-                            AbsolutePath: Path.Combine(drive, "$Recycle.Bin"),
+                            Path: Path.Combine(drive, "$Recycle.Bin"),
                             SizeBytes: rbBytes,
                             FileCount: (int)Math.Min(int.MaxValue, rbCount),
                             Category: CleanupCategory.RecycleBin,
@@ -559,7 +559,7 @@ public sealed class CleanupRuleSet
                     continue;
                 }
 
-                if (guard.Inspect(candidate.FullName, false, false) != GuardVerdict.Safe)
+                if (guard.Inspect(candidate.FullName, false, false) != GuardVerdict.Allowed)
                 {
                     continue;
                 }
@@ -625,7 +625,7 @@ public sealed class CleanupRuleSet
                 continue;
             }
 
-            if (guard.Inspect(file.FullName, false, false) != GuardVerdict.Safe)
+            if (guard.Inspect(file.FullName, false, false) != GuardVerdict.Allowed)
             {
                 continue;
             }
@@ -789,7 +789,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(appRoot, "Cache", "Cache_Data"),
-            Category = CleanupCategory.MediaCache,
+            Category = CleanupCategory.ApplicationCache,
             Description = $"{appName} 메신저의 임시 웹/미디어 캐시 파일입니다.",
             MinimumAge = TimeSpan.FromHours(24),
             MatchDirectories = false
@@ -798,7 +798,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(appRoot, "Code Cache", "js"),
-            Category = CleanupCategory.MediaCache,
+            Category = CleanupCategory.ApplicationCache,
             Description = $"{appName} 메신저의 자바스크립트 컴파일 캐시입니다.",
             MinimumAge = TimeSpan.FromHours(24),
             MatchDirectories = false
@@ -807,7 +807,7 @@ public sealed class CleanupRuleSet
         AddIfExists(rules, new CleanupRule
         {
             Root = Path.Combine(appRoot, "GPUCache"),
-            Category = CleanupCategory.MediaCache,
+            Category = CleanupCategory.ApplicationCache,
             Description = $"{appName} 메신저의 그래픽 렌더링 GPU 캐시입니다.",
             MinimumAge = TimeSpan.FromHours(24),
             MatchDirectories = false
@@ -830,7 +830,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "SoftwareDistribution", "Download"),
-                Category = CleanupCategory.UpdateCache,
+                Category = CleanupCategory.WindowsUpdateCache,
                 Description = "다운로드가 완료되어 설치된 Windows 업데이트 패키지 캐시입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -849,7 +849,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Minidump"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "블루스크린(BSOD) 발생 시 기록된 커널 미니덤프 파일입니다.",
                 Pattern = "*.dmp",
                 MinimumAge = TimeSpan.FromDays(7),
@@ -861,7 +861,7 @@ public sealed class CleanupRuleSet
                 AddIfExists(rules, new CleanupRule
                 {
                     Root = windows,
-                    Category = CleanupCategory.CrashReport,
+                    Category = CleanupCategory.CrashDump,
                     Description = "블루스크린(BSOD) 발생 시 기록된 전체 메모리 덤프 파일입니다.",
                     Pattern = "MEMORY.DMP",
                     MinimumAge = TimeSpan.FromDays(14),
@@ -872,7 +872,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Logs"),
-                Category = CleanupCategory.WindowsLog,
+                Category = CleanupCategory.SystemLog,
                 Description = "Windows 시스템 구성요소 및 설치 로그 파일입니다.",
                 Pattern = "*.log",
                 MinimumAge = TimeSpan.FromDays(7),
@@ -882,7 +882,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Logs", "CBS"),
-                Category = CleanupCategory.WindowsLog,
+                Category = CleanupCategory.SystemLog,
                 Description = "Windows 구성요소 기반 서비스(CBS)의 과거 로그 및 압축 백업입니다.",
                 Pattern = "CbsPersist_*.log",
                 MinimumAge = TimeSpan.FromDays(7),
@@ -892,7 +892,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Logs", "CBS"),
-                Category = CleanupCategory.WindowsLog,
+                Category = CleanupCategory.SystemLog,
                 Description = "Windows 구성요소 기반 서비스(CBS)의 압축된 과거 로그 보관 파일입니다.",
                 Pattern = "*.cab",
                 MinimumAge = TimeSpan.FromDays(7),
@@ -902,7 +902,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Logs", "DISM"),
-                Category = CleanupCategory.WindowsLog,
+                Category = CleanupCategory.SystemLog,
                 Description = "Windows 배포 이미지 서비스(DISM) 로그 파일입니다.",
                 Pattern = "*.log",
                 MinimumAge = TimeSpan.FromDays(7),
@@ -912,7 +912,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(windows, "Panther"),
-                Category = CleanupCategory.DownloadCache,
+                Category = CleanupCategory.SetupAndUpgradeLeftover,
                 Description = "Windows 설치 및 업그레이드 작업 완료 후 남겨진 셋업 로그입니다.",
                 MinimumAge = TimeSpan.FromDays(30),
                 MatchDirectories = false
@@ -941,7 +941,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(programData, "Microsoft", "Windows", "WER", "ReportArchive"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "시스템 전체 프로그램 오류 보고 보관 파일입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -950,7 +950,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(programData, "Microsoft", "Windows", "WER", "ReportQueue"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "전송 대기 중인 시스템 오류 보고 큐 데이터입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -959,7 +959,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(programData, "Microsoft", "Windows", "WER", "Temp"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "오류 보고 작성 중 생성된 시스템 임시 진단 파일입니다.",
                 MinimumAge = TimeSpan.FromHours(24),
                 MatchDirectories = true
@@ -999,7 +999,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "CrashDumps"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "응용 프로그램 비정상 종료 시 기록된 크래시 메모리 덤프입니다.",
                 Pattern = "*.dmp",
                 MinimumAge = TimeSpan.FromHours(24),
@@ -1009,7 +1009,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Microsoft", "Windows", "WER", "ReportArchive"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "사용자 응용 프로그램 오류 보고 보관 파일입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -1018,7 +1018,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Microsoft", "Windows", "WER", "ReportQueue"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "전송 대기 중인 사용자 오류 보고 데이터입니다.",
                 MinimumAge = TimeSpan.FromDays(7),
                 MatchDirectories = true
@@ -1027,7 +1027,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Microsoft", "Windows", "WER", "Temp"),
-                Category = CleanupCategory.CrashReport,
+                Category = CleanupCategory.CrashDump,
                 Description = "사용자 오류 보고 작성 중 생성된 임시 데이터입니다.",
                 MinimumAge = TimeSpan.FromHours(24),
                 MatchDirectories = true
@@ -1036,7 +1036,7 @@ public sealed class CleanupRuleSet
             AddIfExists(rules, new CleanupRule
             {
                 Root = Path.Combine(localAppData, "Microsoft", "Windows", "Explorer"),
-                Category = CleanupCategory.ShellCache,
+                Category = CleanupCategory.ThumbnailCache,
                 Description = "파일 탐색기의 이미지 및 동영상 미리보기 캐시 파일입니다.",
                 Pattern = "thumbcache_*.db",
                 MinimumAge = TimeSpan.FromDays(3),

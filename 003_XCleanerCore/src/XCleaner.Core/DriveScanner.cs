@@ -202,7 +202,7 @@ public sealed class DriveScanner
         {
             ct.ThrowIfCancellationRequested();
             var pattern = _pathGuard.Classify(dir.FullName);
-            var isExcluded = _ruleSet.Rules.Exists(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(dir.FullName));
+            var isExcluded = _ruleSet.Rules.Any(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(dir.FullName));
 
             var currentNode = currentParent;
             var isIgnored = pattern.Zone == CleanupZone.NeverTouch
@@ -226,6 +226,7 @@ public sealed class DriveScanner
                 if (currentNode == rootNode)
                 {
                     currentNode = new FolderNode(dir.FullName, dir.Name, currentParent);
+                    currentParent.Children.Add(currentNode);
                     onFolderDiscovered?.Invoke(currentNode);
                 }
             }
@@ -242,7 +243,7 @@ public sealed class DriveScanner
                     if (entry is DirectoryInfo child)
                     {
                         var childPattern = _pathGuard.Classify(child.FullName);
-                        var childIsExcluded = _ruleSet.Rules.Exists(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(child.FullName));
+                        var childIsExcluded = _ruleSet.Rules.Any(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(child.FullName));
 
                         var routeToParent = childPattern.Zone == CleanupZone.NeverTouch 
                                             || childIsExcluded 

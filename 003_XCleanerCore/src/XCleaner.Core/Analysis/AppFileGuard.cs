@@ -4,6 +4,17 @@ using System.IO;
 
 namespace XCleaner.Core;
 
+/// <summary>AppFileGuard가 내리는 판정 값입니다.</summary>
+public enum AppFileVerdict
+{
+    /// <summary>지워도 프로그램 실행에 지장이 없는 파일입니다.</summary>
+    Deletable,
+    /// <summary>실행 파일·라이브러리처럼 프로그램 실행에 쓰이는 파일입니다.</summary>
+    RuntimeFile,
+    /// <summary>주 실행 파일 또는 제거 관리자입니다.</summary>
+    EntryPoint,
+}
+
 /// <summary>AppFileGuard의 판정 결과입니다. 차단 근거를 사람이 읽을 수 있는 문장으로 함께 담습니다.</summary>
 public sealed record AppFileCheck(AppFileVerdict Verdict, string Reason)
 {

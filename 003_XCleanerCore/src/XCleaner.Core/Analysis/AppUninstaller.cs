@@ -90,7 +90,7 @@ public static class AppUninstaller
             }
 
             // 슬롯 자체가 가드에서 차단되면 하위 파일을 후보로 노출하지 않습니다
-            if (pathGuard.Inspect(folder, isFile: false, isLink: false) != GuardVerdict.Allowed)
+            if (pathGuard.Inspect(folder, allowUserData: false, allowProgramFilesMedia: false) != GuardVerdict.Allowed)
             {
                 continue;
             }
@@ -101,7 +101,7 @@ public static class AppUninstaller
                 foreach (var file in dirInfo.EnumerateFiles("*", options))
                 {
                     // 루프 중에도 개별 가드를 거쳐 차단 대상이 후보에 포함되지 않도록 합니다
-                    if (pathGuard.Inspect(file.FullName, isFile: false, isLink: false) != GuardVerdict.Allowed)
+                    if (pathGuard.Inspect(file.FullName, allowUserData: false, allowProgramFilesMedia: false) != GuardVerdict.Allowed)
                     {
                         continue;
                     }
@@ -110,9 +110,9 @@ public static class AppUninstaller
                         SizeBytes: file.Length,
                         FileCount: 1,
                         Category: CleanupCategory.AppRemnant,
-                        LastActivity: file.LastWriteTimeUtc,
+                        LastWriteUtc: file.LastWriteTimeUtc,
                         Description: $"[{app.DisplayName}] 프로그램 잔여 파일",
-                        RequiresAdmin: false));
+                        IsDirectory: false));
                 }
             }
             catch
@@ -122,12 +122,12 @@ public static class AppUninstaller
         }
 
         return new DeletionPlan(
-            ItemsToDelete: items,
+            Items: items,
             UseRecycleBin: !permanentDelete,
-            DryRun: false,
-            StrictMode: false,
-            Failures: null,
-            Context: null);
+            AllowUserData: false,
+            AllowProgramFilesMedia: false,
+            BlockedItems: null,
+            AppContext: null);
     }
 
     /// <summary>

@@ -9,6 +9,12 @@ using System.Threading.Tasks;
 
 namespace XCleaner.Core;
 
+public enum MediaType
+{
+    Video,
+    Image,
+}
+
 public sealed record MediaItem(
         string Path,
         string Name,

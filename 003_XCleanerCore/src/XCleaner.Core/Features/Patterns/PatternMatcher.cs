@@ -63,6 +63,15 @@ public static class PatternMatcher
     }
 
     /// <summary>
+    /// True when a folder filter is set and <paramref name="path"/> does not match it.
+    /// Without a pattern nothing is ignored.
+    /// </summary>
+    public static bool IsIgnoredByPattern(string path, string? pattern)
+    {
+        return !string.IsNullOrWhiteSpace(pattern) && !MatchesFolderPattern(path, pattern);
+    }
+
+    /// <summary>
     /// True when <paramref name="text"/> matches the wildcard <paramref name="pattern"/>.
     /// An empty text or pattern matches nothing.
     /// </summary>

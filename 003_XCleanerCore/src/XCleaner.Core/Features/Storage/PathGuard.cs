@@ -135,7 +135,7 @@ public sealed class PathGuard : IPathGuard
         // A volume root is always refused.
         if (string.Equals(full, driveRoot, StringComparison.OrdinalIgnoreCase))
         {
-            return GuardVerdict.VolumeRoot;
+            return GuardVerdict.DriveRoot;
         }
 
         // User data is refused unless the caller allows it; old, large Downloads packages pass.
@@ -149,7 +149,7 @@ public sealed class PathGuard : IPathGuard
                     {
                         break;
                     }
-                    return GuardVerdict.UserData;
+                    return GuardVerdict.ProtectedUserDataPath;
                 }
             }
         }
@@ -162,7 +162,7 @@ public sealed class PathGuard : IPathGuard
                 // Program Files and its subdirectories stay protected unless the caller explicitly opts in AND the file is a known media file.
                 if (!allowProgramFilesMedia || !IsAllowedProgramFilesMedia(full, system))
                 {
-                    return GuardVerdict.System;
+                    return GuardVerdict.ProtectedSystemPath;
                 }
             }
         }
@@ -173,7 +173,7 @@ public sealed class PathGuard : IPathGuard
             if (string.Equals(full, container, StringComparison.OrdinalIgnoreCase) ||
                 IsSameOrUnder(container, full))
             {
-                return GuardVerdict.System;
+                return GuardVerdict.ProtectedSystemPath;
             }
         }
 
@@ -182,7 +182,7 @@ public sealed class PathGuard : IPathGuard
         var attributes = TryGetAttributes(full);
         if (attributes is null)
         {
-            return GuardVerdict.Indeterminate;
+            return GuardVerdict.NotFound;
         }
         if ((attributes.Value & FileAttributes.ReparsePoint) != 0)
         {
@@ -190,6 +190,50 @@ public sealed class PathGuard : IPathGuard
         }
 
         return GuardVerdict.Allowed;
+    }
+
+    /// <summary>
+    /// The zone a folder lies in, from the same lists that <see cref="Inspect"/> guards:
+    /// Program Files is an App zone, the other system subtrees a System zone, user data
+    /// is UserDocuments, containers and their ancestors are drilled through, and reparse
+    /// points and unreadable paths are never touched. Any other folder is Unknown.
+    /// </summary>
+    public ZoneClassification Classify(string path)
+    {
+        string full;
+        try
+        {
+            full = Normalize(Path.GetFullPath(path));
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return new ZoneClassification(CleanupZone.NeverTouch);
+        }
+
+        if (_programFilesSubtrees.Any(pf => IsSameOrUnder(full, pf)))
+        {
+            return new ZoneClassification(CleanupZone.App);
+        }
+        if (_systemSubtrees.Any(system => IsSameOrUnder(full, system)))
+        {
+            return new ZoneClassification(CleanupZone.System);
+        }
+        if (_userDataSubtrees.Any(userData => IsSameOrUnder(full, userData)))
+        {
+            return new ZoneClassification(CleanupZone.UserDocuments);
+        }
+        if (_containers.Any(container => IsSameOrUnder(container, full)))
+        {
+            return new ZoneClassification(CleanupZone.Unknown, IncludeInDeepDrill: true);
+        }
+
+        var attributes = TryGetAttributes(full);
+        if (attributes is not null && (attributes.Value & FileAttributes.ReparsePoint) != 0)
+        {
+            return new ZoneClassification(CleanupZone.NeverTouch);
+        }
+
+        return new ZoneClassification(CleanupZone.Unknown);
     }
 
     /// <summary>
@@ -262,7 +306,7 @@ public sealed class PathGuard : IPathGuard
         }
 
         var trimmed = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        return trimmed.Length == 2 && trimmed[1] == ':'
+        return trimmed.Length == 0 || (trimmed.Length == 2 && trimmed[1] == ':')
             ? trimmed + Path.DirectorySeparatorChar
             : trimmed;
     }

@@ -19,5 +19,6 @@ public enum CleanupCategory
     ApplicationCache,
     DeliveryOptimization,
     Media,
+    AppRemnant,
     Other,
 }

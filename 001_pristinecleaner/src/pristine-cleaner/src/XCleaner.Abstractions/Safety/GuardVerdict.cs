@@ -13,4 +13,6 @@ public enum GuardVerdict
     ReparsePoint,
     OutsideScanRoot,
     NotFound,
+    /// <summary>The path is empty or cannot be resolved; refused (fail closed).</summary>
+    Indeterminate,
 }

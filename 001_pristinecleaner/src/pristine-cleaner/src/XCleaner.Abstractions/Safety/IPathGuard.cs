@@ -4,4 +4,7 @@ namespace XCleaner.Abstractions;
 public interface IPathGuard
 {
     GuardVerdict Inspect(string path, bool allowUserData = false, bool allowProgramFilesMedia = false);
+
+    /// <summary>Tells which zone a folder lies in, so that a scan knows whether to show, skip or drill through it.</summary>
+    ZoneClassification Classify(string path);
 }
