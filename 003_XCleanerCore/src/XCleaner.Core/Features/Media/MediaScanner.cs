@@ -334,7 +334,7 @@ public sealed class MediaScanner
         }
 
         // Only track directories that live at or under the root.
-        if (!dir.StartsWith(root, StringComparison.OrdinalIgnoreCase) || dir.Length <= root.Length)
+        if (!PathGuard.IsSameOrUnder(dir, root) || dir.Length <= root.Length)
         {
             return null;
         }
