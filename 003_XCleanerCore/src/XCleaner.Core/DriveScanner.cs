@@ -213,7 +213,7 @@ public sealed class DriveScanner
 
             // For deep-drill registry folders (AppData, Developer Caches), drill through without creating node.
             // Exception: if this IS a cleanable target (Zone != NeverTouch && !isExcluded), do NOT drill through!
-            var isDrillable = (pattern.IncludeInDeepDrill || pattern.Zone == CleanupZone.UserDocuments || pattern.Zone == CleanupZone.Unknown) 
+            var isDrillable = (pattern.IncludeInDeepDrill || pattern.Zone == CleanupZone.UserDocuments) 
                               && !isExcluded 
                               && (pattern.Zone == CleanupZone.NeverTouch || pattern.Zone == CleanupZone.Unknown);
             var isTrivial = dir.LinkTarget is not null;
@@ -256,7 +256,7 @@ public sealed class DriveScanner
                             continue;
                         }
 
-                        var childIsDrillable = (childPattern.IncludeInDeepDrill || childPattern.Zone == CleanupZone.UserDocuments || childPattern.Zone == CleanupZone.Unknown) 
+                        var childIsDrillable = (childPattern.IncludeInDeepDrill || childPattern.Zone == CleanupZone.UserDocuments) 
                                                && !childIsExcluded 
                                                && (childPattern.Zone == CleanupZone.NeverTouch || childPattern.Zone == CleanupZone.Unknown);
                         var childIsTrivial = child.LinkTarget is not null;

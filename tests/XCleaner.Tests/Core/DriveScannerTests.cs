@@ -31,6 +31,7 @@ public sealed class DriveScannerTests
         var found = result.Items.Select(i => Path.GetRelativePath(root.Root, i.Path).Replace('\\', '/') + "|" + i.Category);
         Assert.Equal(expected.Order(), found.Order());
         Assert.Equal(result.CleanableBytes, result.Tree.CleanableBytes);
+        Assert.All(found, f => Assert.Contains(result.Tree.Children, n => n.Name == f.Split('/')[0]));
     }
 
     [Fact]
