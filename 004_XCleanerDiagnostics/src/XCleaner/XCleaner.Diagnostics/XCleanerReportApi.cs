@@ -10,6 +10,7 @@ public sealed class XCleanerReportApi : IDisposable
     public const string ProductId = "xcleaner";
     public const int MaximumImageCount = 3;
     public const string ProductKeyVariable = "ZALNOREL_REPORT_PRODUCT_KEY";
+    public const string EndpointVariable = "ZALNOREL_REPORT_ENDPOINT";
     public static readonly Uri Endpoint = new("https://reports.example/report-api/");
 
     private const int MaximumVersionLength = 40;
@@ -24,7 +25,7 @@ public sealed class XCleanerReportApi : IDisposable
         _redactor = redactor ?? new PathRedactor();
         _client = new ReportClient(new ReportClientOptions
         {
-            Endpoint = Endpoint,
+            Endpoint = ResolveEndpoint(),
             Product = ProductId,
             Version = ResolveVersion(),
             ProductKey = productKey,
@@ -35,6 +36,12 @@ public sealed class XCleanerReportApi : IDisposable
     {
         var value = Environment.GetEnvironmentVariable(ProductKeyVariable);
         return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    }
+
+    public static Uri ResolveEndpoint()
+    {
+        var value = Environment.GetEnvironmentVariable(EndpointVariable);
+        return string.IsNullOrWhiteSpace(value) ? Endpoint : new Uri(value.Trim());
     }
 
     public static string ResolveVersion()

@@ -1,0 +1,99 @@
+// Stand-in for the maker's report client library (ZalnoRel.Report.Client), which no package registry serves:
+// the compressed session log (GZip of length-prefixed records), its reader, and the critical log file.
+using System.IO.Compression;
+using System.Text;
+
+namespace ZalnoRel.Report.Client;
+
+public enum BinaryLogLevel { Trace, Debug, Information, Warning, Error, Critical }
+
+public sealed record BinaryLogRecord(DateTime TimeUtc,
+                                     BinaryLogLevel Level,
+                                     int EventId,
+                                     string Category,
+                                     string Message,
+                                     IReadOnlyDictionary<string, string> Properties);
+
+/// <summary>Writes records; each is flushed, so a log still open can be read back or attached.</summary>
+public sealed class BinaryLogWriter : IDisposable
+{
+    internal static ReadOnlySpan<byte> Magic => "XLOGB1"u8;
+    private readonly BinaryWriter _out;
+
+    public BinaryLogWriter(string path, CompressionLevel compressionLevel)
+    {
+        var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
+        _out = new BinaryWriter(new GZipStream(file, compressionLevel), Encoding.UTF8);
+        _out.Write(Magic);
+        _out.Flush();
+    }
+
+    public void Write(BinaryLogLevel level, int eventId, string category, string message,
+                      IReadOnlyDictionary<string, string>? properties = null)
+    {
+        _out.Write(DateTime.UtcNow.Ticks);
+        _out.Write((byte)level);
+        _out.Write(eventId);
+        _out.Write(category);
+        _out.Write(message);
+        _out.Write7BitEncodedInt(properties?.Count ?? 0);
+        foreach (var (key, value) in properties ?? new Dictionary<string, string>())
+        {
+            _out.Write(key);
+            _out.Write(value);
+        }
+        _out.Flush();
+    }
+
+    public void Dispose() => _out.Dispose();
+}
+
+public static class BinaryLogReader
+{
+    /// <summary>Reads every whole record; throws <see cref="InvalidDataException"/> for a file of another kind.</summary>
+    public static IReadOnlyList<BinaryLogRecord> Read(string path)
+    {
+        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        using var input = new BinaryReader(new GZipStream(file, CompressionMode.Decompress), Encoding.UTF8);
+        if (!input.ReadBytes(BinaryLogWriter.Magic.Length).AsSpan().SequenceEqual(BinaryLogWriter.Magic))
+            throw new InvalidDataException("Not a binary log file.");
+
+        var records = new List<BinaryLogRecord>();
+        try
+        {
+            while (true)
+            {
+                var time = new DateTime(input.ReadInt64(), DateTimeKind.Utc);
+                var level = (BinaryLogLevel)input.ReadByte();
+                var eventId = input.ReadInt32();
+                var category = input.ReadString();
+                var message = input.ReadString();
+                var properties = new Dictionary<string, string>();
+                for (var count = input.Read7BitEncodedInt(); count > 0; count--)
+                    properties[input.ReadString()] = input.ReadString();
+                records.Add(new BinaryLogRecord(time, level, eventId, category, message, properties));
+            }
+        }
+        catch (EndOfStreamException) { return records; }
+    }
+}
+
+public static class CriticalLogFile
+{
+    /// <summary>Replaces the file at <paramref name="path"/> with one Critical record; false when it cannot be written.</summary>
+    public static bool TryWrite(string path, string context, Exception exception)
+    {
+        try
+        {
+            using var writer = new BinaryLogWriter(path, CompressionLevel.Optimal);
+            writer.Write(BinaryLogLevel.Critical, 0, "Critical", "Unhandled exception", new Dictionary<string, string>
+            {
+                ["context"] = context,
+                ["type"] = exception.GetType().FullName ?? "Unknown",
+                ["exception"] = exception.ToString(),
+            });
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
+    }
+}
