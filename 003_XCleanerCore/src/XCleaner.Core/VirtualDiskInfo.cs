@@ -10,12 +10,5 @@ public sealed record VirtualDiskInfo(
     long FreeBytes,
     long UsedBytes)
 {
-    public static string FormatSize(long bytes)
-    {
-        if (bytes <= 0) return "0 B";
-        if (bytes >= 1024L * 1024 * 1024) return $"{bytes / (1024.0 * 1024 * 1024):F2} GB";
-        if (bytes >= 1024L * 1024) return $"{bytes / (1024.0 * 1024):F2} MB";
-        if (bytes >= 1024) return $"{bytes / 1024.0:F2} KB";
-        return $"{bytes} B";
-    }
+    public static string FormatSize(long bytes) => AppOccupiedFile.FormatSize(bytes);
 }
