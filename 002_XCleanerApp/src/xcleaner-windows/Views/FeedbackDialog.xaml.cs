@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Windows.Media.Imaging;
-using XLab.Report.Client;
+using ZalnoRel.Report.Client;
 
 namespace XCleaner.App.Views;
 
