@@ -38,7 +38,8 @@ public partial class MainWindow : Window
             };
 
             // 실행 시 백그라운드에서 업데이트 조용히 체크 시작
-            _ = Task.Run(() => ViewModel.CheckForUpdatesAsync(false));
+            var viewModel = ViewModel;
+            _ = Task.Run(() => viewModel.CheckForUpdatesAsync(false));
         }
 
         PromptCrashReportIfPending();
