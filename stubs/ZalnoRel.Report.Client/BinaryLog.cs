@@ -1,5 +1,5 @@
 // Stand-in for the maker's report client library (ZalnoRel.Report.Client), which no package registry serves:
-// the compressed session log (GZip of length-prefixed records), its reader, and the critical log file.
+// the compressed session log (GZip of length-prefixed records) and the critical log file.
 using System.IO.Compression;
 using System.Text;
 
@@ -7,17 +7,10 @@ namespace ZalnoRel.Report.Client;
 
 public enum BinaryLogLevel { Trace, Debug, Information, Warning, Error, Critical }
 
-public sealed record BinaryLogRecord(DateTime TimeUtc,
-                                     BinaryLogLevel Level,
-                                     int EventId,
-                                     string Category,
-                                     string Message,
-                                     IReadOnlyDictionary<string, string> Properties);
-
 /// <summary>Writes records; each is flushed, so a log still open can be read back or attached.</summary>
 public sealed class BinaryLogWriter : IDisposable
 {
-    internal static ReadOnlySpan<byte> Magic => "XLOGB1"u8;
+    private static ReadOnlySpan<byte> Magic => "XLOGB1"u8;
     private readonly BinaryWriter _out;
 
     public BinaryLogWriter(string path, CompressionLevel compressionLevel)
@@ -46,36 +39,6 @@ public sealed class BinaryLogWriter : IDisposable
     }
 
     public void Dispose() => _out.Dispose();
-}
-
-public static class BinaryLogReader
-{
-    /// <summary>Reads every whole record; throws <see cref="InvalidDataException"/> for a file of another kind.</summary>
-    public static IReadOnlyList<BinaryLogRecord> Read(string path)
-    {
-        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        using var input = new BinaryReader(new GZipStream(file, CompressionMode.Decompress), Encoding.UTF8);
-        if (!input.ReadBytes(BinaryLogWriter.Magic.Length).AsSpan().SequenceEqual(BinaryLogWriter.Magic))
-            throw new InvalidDataException("Not a binary log file.");
-
-        var records = new List<BinaryLogRecord>();
-        try
-        {
-            while (true)
-            {
-                var time = new DateTime(input.ReadInt64(), DateTimeKind.Utc);
-                var level = (BinaryLogLevel)input.ReadByte();
-                var eventId = input.ReadInt32();
-                var category = input.ReadString();
-                var message = input.ReadString();
-                var properties = new Dictionary<string, string>();
-                for (var count = input.Read7BitEncodedInt(); count > 0; count--)
-                    properties[input.ReadString()] = input.ReadString();
-                records.Add(new BinaryLogRecord(time, level, eventId, category, message, properties));
-            }
-        }
-        catch (EndOfStreamException) { return records; }
-    }
 }
 
 public static class CriticalLogFile

@@ -16,10 +16,9 @@ public sealed record CleanupRule
     /// <summary>규칙이 속한 영역입니다. <see cref="CleanupZone.Excluded"/> 규칙은 <see cref="PathPattern"/>에 맞는 폴더를 탐색 트리에서 뺍니다.</summary>
     public CleanupZone Zone { get; init; } = CleanupZone.Unknown;
 
-    /// <summary>규칙이 닿는 경로입니다. 따로 주지 않으면 <see cref="Root"/>와 그 아래 경로입니다.</summary>
+    /// <summary>규칙이 닿는 경로입니다: <see cref="Root"/>와 그 아래 경로입니다.</summary>
     public Regex PathPattern
     {
         get => field ??= new Regex("^" + Regex.Escape(Root.TrimEnd('\\', '/')) + @"([\\/]|$)", RegexOptions.IgnoreCase);
-        init;
     }
 }

@@ -37,14 +37,11 @@ public static class ProjectArtifactScanner
     {
         var pending = new Stack<DirectoryInfo>();
         pending.Push(new DirectoryInfo(root));
-        int scannedDirs = 0;
-        long foundBytes = 0;
 
         while (pending.Count > 0)
         {
             ct.ThrowIfCancellationRequested();
             var current = pending.Pop();
-            scannedDirs++;
 
             List<DirectoryInfo> children;
             try
@@ -79,7 +76,6 @@ public static class ProjectArtifactScanner
                     continue;
                 }
 
-                foundBytes += size;
                 var item = new CleanupItem(
                     child.FullName,
                     size,
@@ -89,7 +85,6 @@ public static class ProjectArtifactScanner
                     $"개발 프로젝트({current.Name})의 빌드 산출물 폴더입니다. 다시 빌드하면 만들어집니다.",
                     IsDirectory: true);
                 onItemFound?.Invoke(item);
-                progress?.Report(new ScanProgress(child.FullName, scannedDirs, foundBytes));
                 yield return item;
             }
         }
