@@ -1,28 +1,21 @@
 using XCleaner.Abstractions;
 using XCleaner.Core;
+using XCleaner.Tests.Core;
 
 namespace XCleaner.Tests;
 
 public sealed class DeletionEngineTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("xc-engine-").FullName;
+    private readonly TempDir _dir = new();
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
-    private string NewFile(string relative, int size)
-    {
-        string path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, new byte[size]);
-        return path;
-    }
+    public void Dispose() => _dir.Dispose();
 
     private static CleanupItem Item(string path, long size, bool isDirectory = false) =>
         new(path, size, 1, CleanupCategory.Other, DateTime.UtcNow, "테스트", isDirectory);
 
     private Task<DeletionReport> RunAsync(DeletionPlan plan, IProgress<DeletionProgress>? progress = null,
         CancellationToken ct = default) =>
-        new DeletionEngine(new PathGuard(), Path.Combine(_root, "audit")).ExecuteAsync(plan, progress, ct);
+        new DeletionEngine(new PathGuard(), Path.Combine(_dir.Root, "audit")).ExecuteAsync(plan, progress, ct);
 
     private sealed class Recorder(Action<DeletionProgress>? onReport = null) : IProgress<DeletionProgress>
     {
@@ -33,9 +26,9 @@ public sealed class DeletionEngineTests : IDisposable
     [Fact]
     public async Task DeletesFilesAndFolderForGoodWithProgressAndAuditLines()
     {
-        string a = NewFile("junk/a.tmp", 100), b = NewFile("junk/b.tmp", 200);
-        NewFile("cache/sub/c.bin", 300);
-        string folder = Path.Combine(_root, "cache");
+        string a = _dir.Write("junk/a.tmp", 100), b = _dir.Write("junk/b.tmp", 200);
+        _dir.Write("cache/sub/c.bin", 300);
+        string folder = Path.Combine(_dir.Root, "cache");
         var progress = new Recorder();
 
         var report = await RunAsync(new DeletionPlan(
@@ -53,7 +46,7 @@ public sealed class DeletionEngineTests : IDisposable
     public async Task GuardedPathsAreBlockedAndCarriedBlocksReported()
     {
         string guarded = Path.Combine(AppContext.BaseDirectory, "no-such-file.tmp");
-        string root = Path.GetPathRoot(_root)!;
+        string root = Path.GetPathRoot(_dir.Root)!;
         var carried = new DeletionFailure("/elsewhere", "화면에서 차단", DeletionFailureKind.Blocked);
 
         var report = await RunAsync(new DeletionPlan([Item(guarded, 1), Item(root, 1)], UseRecycleBin: false,
@@ -69,8 +62,8 @@ public sealed class DeletionEngineTests : IDisposable
     [Fact]
     public async Task AppContextKeepsMainExecutableAndLibraryButDeletesLog()
     {
-        string exe = NewFile("app/app.exe", 10), dll = NewFile("app/core.dll", 20), log = NewFile("app/run.log", 30);
-        var context = new AppDeletionContext(Path.Combine(_root, "app"), exe);
+        string exe = _dir.Write("app/app.exe", 10), dll = _dir.Write("app/core.dll", 20), log = _dir.Write("app/run.log", 30);
+        var context = new AppDeletionContext(Path.Combine(_dir.Root, "app"), exe);
 
         var report = await RunAsync(new DeletionPlan([Item(exe, 10), Item(dll, 20), Item(log, 30)],
             UseRecycleBin: false, AppContext: context));
@@ -84,7 +77,7 @@ public sealed class DeletionEngineTests : IDisposable
     [Fact]
     public async Task RecycleBinUnavailableKeepsTheFile()
     {
-        string file = NewFile("keep.tmp", 50);
+        string file = _dir.Write("keep.tmp", 50);
 
         var report = await RunAsync(new DeletionPlan([Item(file, 50)], UseRecycleBin: true));
 
@@ -96,7 +89,7 @@ public sealed class DeletionEngineTests : IDisposable
     [Fact]
     public async Task CancellingStopsBeforeTheNextItem()
     {
-        string first = NewFile("first.tmp", 10), second = NewFile("second.tmp", 20);
+        string first = _dir.Write("first.tmp", 10), second = _dir.Write("second.tmp", 20);
         using var cts = new CancellationTokenSource();
 
         var report = await RunAsync(new DeletionPlan([Item(first, 10), Item(second, 20)], UseRecycleBin: false),

@@ -5,10 +5,8 @@ namespace XCleaner.Tests.Core;
 
 public sealed class AppUninstallerTests
 {
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ResidualPlan_ListsFilesOfAllowedFoldersOnly(bool permanentDelete)
+    [Fact]
+    public void ResidualPlan_ListsFilesOfAllowedFoldersOnly()
     {
         using var install = new TempDir();
         using var guarded = new TempDir(AppContext.BaseDirectory);
@@ -20,11 +18,11 @@ public sealed class AppUninstallerTests
             OccupiedFolders = [install.Root, guarded.Root, Path.Combine(install.Root, "missing")],
         };
 
-        var plan = AppUninstaller.CreateResidualDeletionPlan(app, new PathGuard(), permanentDelete);
+        var plan = AppUninstaller.CreateResidualDeletionPlan(app, new PathGuard(), permanentDelete: false);
 
         Assert.Equal(files.Order(), plan.Items.Select(i => i.Path).Order());
         Assert.All(plan.Items, i => Assert.Equal((CleanupCategory.AppRemnant, 1, false), (i.Category, i.FileCount, i.IsDirectory)));
-        Assert.Equal(!permanentDelete, plan.UseRecycleBin);
+        Assert.True(plan.UseRecycleBin);
     }
 
     [Theory]

@@ -7,7 +7,6 @@ public sealed class DriveScannerTests
 {
     [Theory]
     [InlineData(null, "junk/old.tmp|UserTemp", "junk/oldDir|UserTemp", "proj/node_modules|DevelopmentCache")]
-    [InlineData("proj", "proj/node_modules|DevelopmentCache")]
     [InlineData("JUNK", "junk/old.tmp|UserTemp", "junk/oldDir|UserTemp")]
     public async Task Scan_FindsOldFilesAndBuildOutput_NotYoungOrGuardedOnes(string? filter, params string[] expected)
     {

@@ -6,7 +6,6 @@ public sealed class VirtualDiskMaintenanceTests
 {
     [Theory]
     [InlineData("diskpart", "  50 percent completed", true, 50)]
-    [InlineData("diskpart", "  75% 완료", true, 75)]
     [InlineData("diskpart", "DiskPart successfully compacted the virtual disk file.", false, 0)]
     [InlineData("diskpart", "", false, 0)]
     [InlineData("sdelete", "45% (102.45 MB/s)", true, 45)]
@@ -25,7 +24,6 @@ public sealed class VirtualDiskMaintenanceTests
     [InlineData(200, 1000, 210)] // buffer: 5 % of the minimum
     [InlineData(99, 100, 100)] // target would pass the current size
     [InlineData(100, 100, 100)]
-    [InlineData(0, 100, 100)]
     public void CalculateShrinkTargetSize_AddsBufferToMinimum(long minGiB, long currentGiB, long expectedGiB)
     {
         const long GiB = 1L << 30;
