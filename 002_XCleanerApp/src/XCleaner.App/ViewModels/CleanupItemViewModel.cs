@@ -31,4 +31,6 @@ public class CleanupItemViewModel : ViewModelBase
     public string FormattedSize => MainViewModel.FormatSize(SizeBytes);
     public string Description => Item.Description;
     public DateTime LastWriteTime => Item.LastWriteUtc.ToLocalTime();
+
+    public CleanupItem ToCleanupItem() => Item;
 }

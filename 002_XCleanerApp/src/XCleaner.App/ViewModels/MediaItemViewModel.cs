@@ -17,6 +17,4 @@ public sealed class MediaItemViewModel : CleanupItemViewModel
 
     /// <summary>유형의 한국어 이름 (동영상, 이미지)</summary>
     public string MediaType { get; }
-
-    public CleanupItem ToCleanupItem() => Item;
 }

@@ -17,6 +17,4 @@ public sealed class WindowsUpdateItemViewModel : CleanupItemViewModel
     public bool RequiresDism { get; }
 
     public string Name => RequiresDism ? "WinSxS 컴포넌트 저장소 백업" : FileName;
-
-    public CleanupItem ToCleanupItem() => Item;
 }
