@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using XCleaner.Abstractions;
 using XCleaner.Core;
-using XCleaner.Diagnostics;
-using ZalnoRel.Report.Client;
 
 namespace XCleaner.App.ViewModels;
 
@@ -284,14 +282,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private async Task<DeletionReport> ExecuteAppPlanAsync(DeletionPlan plan)
     {
-        App.Log.Write(BinaryLogLevel.Information, LogEvents.DeletionPlanCreated, LogCategories.DeleteExecutor,
-            "App file deletion plan created", new Dictionary<string, string>
-            {
-                ["items"] = plan.TotalCount.ToString(),
-                ["bytes"] = PathRedactor.SizeBucket(plan.TotalBytes),
-                ["appContext"] = plan.AppContext is null ? "false" : "true",
-            });
-
+        LogPlanCreated(plan);
         ResetDeletionProgress();
         return await ExecuteDeletionAsync(plan, new Progress<DeletionProgress>(p => ReportDeletionProgress(p, "파일")), CancellationToken.None);
     }

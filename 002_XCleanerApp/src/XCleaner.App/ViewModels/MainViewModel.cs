@@ -491,15 +491,21 @@ public sealed partial class MainViewModel : ViewModelBase
     private static DeletionPlan CreatePlan(IEnumerable<CleanupItem> items, bool useRecycleBin, bool allowUserFiles)
     {
         var plan = new DeletionPlan(items.ToList(), useRecycleBin, AllowUserData: allowUserFiles, AllowProgramFilesMedia: allowUserFiles);
+        LogPlanCreated(plan);
+        return plan;
+    }
+
+    private static void LogPlanCreated(DeletionPlan plan)
+    {
         App.Log.Write(BinaryLogLevel.Information, LogEvents.DeletionPlanCreated, LogCategories.DeleteExecutor, "Deletion plan created",
             new Dictionary<string, string>
             {
                 ["items"] = plan.TotalCount.ToString(),
                 ["bytes"] = PathRedactor.SizeBucket(plan.TotalBytes),
-                ["recycleBin"] = useRecycleBin ? "true" : "false",
-                ["allowUserData"] = allowUserFiles ? "true" : "false",
+                ["recycleBin"] = plan.UseRecycleBin ? "true" : "false",
+                ["allowUserData"] = plan.AllowUserData ? "true" : "false",
+                ["appContext"] = plan.AppContext is null ? "false" : "true",
             });
-        return plan;
     }
 
     /// <summary>
