@@ -20,6 +20,9 @@ public sealed partial class MainViewModel : ViewModelBase
 {
     private const string UpdateUrlVariable = "XCLEANER_UPDATE_URL";
 
+    /// <summary>Windows가 설치된 드라이브의 루트 (예: C:\)</summary>
+    private static readonly string? SystemDrive = Path.GetPathRoot(Environment.SystemDirectory);
+
     private readonly PathGuard _pathGuard = new();
     private readonly DeletionEngine _deletionEngine;
     private CancellationTokenSource? _scanCts;
@@ -44,8 +47,7 @@ public sealed partial class MainViewModel : ViewModelBase
         RefreshDrives();
 
         // 시작할 때는 시스템 드라이브를 검사합니다
-        var systemDrive = Path.GetPathRoot(Environment.SystemDirectory);
-        SelectedDrive = AvailableDrives.FirstOrDefault(d => string.Equals(d, systemDrive, StringComparison.OrdinalIgnoreCase))
+        SelectedDrive = AvailableDrives.FirstOrDefault(d => string.Equals(d, SystemDrive, StringComparison.OrdinalIgnoreCase))
                         ?? AvailableDrives.FirstOrDefault();
     }
 
@@ -289,7 +291,7 @@ public sealed partial class MainViewModel : ViewModelBase
             ApplyFilters();
 
             // WinSxS 분석(관리자 권한 필요)은 미디어 검사와 함께 돌립니다
-            var isSystemDrive = string.Equals(drive, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase);
+            var isSystemDrive = string.Equals(drive, SystemDrive, StringComparison.OrdinalIgnoreCase);
             var analysisTask = isSystemDrive && IsAdministrator ? DismMaintenance.AnalyzeComponentStoreAsync(cts.Token) : null;
 
             StatusText = "미디어 파일 검사 중…";
