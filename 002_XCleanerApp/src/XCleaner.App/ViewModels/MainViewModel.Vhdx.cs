@@ -96,8 +96,8 @@ public sealed partial class MainViewModel
                         // 분리된 채로 남은 디스크는 상단 패널에서 다시 마운트할 수 있게 둡니다.
                         DismountedVhdxPaths.Add(vhdxPath);
                         StatusText = "VHDX 다시 마운트 실패";
-                        return (false, freedBytes, (error is null ? string.Empty : error + "\n") +
-                            $"가상 디스크를 다시 마운트하지 못했습니다: {mount.ErrorMessage}\n상단 목록에서 다시 마운트해 주세요.");
+                        return (false, freedBytes, AddLine(error,
+                            $"가상 디스크를 다시 마운트하지 못했습니다: {mount.ErrorMessage}\n상단 목록에서 다시 마운트해 주세요."));
                     }
                 }
             }
@@ -106,12 +106,12 @@ public sealed partial class MainViewModel
             var extend = await VirtualDiskMaintenance.ExtendVolumeAsync(drive);
             if (!extend.Success)
             {
-                error = (error is null ? string.Empty : error + "\n") + "볼륨을 원래 크기로 확장하지 못했습니다: " + extend.ErrorMessage;
+                error = AddLine(error, "볼륨을 원래 크기로 확장하지 못했습니다: " + extend.ErrorMessage);
             }
             else if (card.IsBitLockerProtected && await VirtualDiskMaintenance.IsBitLockerLockedAsync(drive))
             {
-                error = (error is null ? string.Empty : error + "\n") +
-                    $"다시 마운트한 {drive} 드라이브가 BitLocker로 잠겨 있어 볼륨을 확장하지 못했습니다. 잠금을 해제한 뒤 볼륨 크기를 확인해 주세요.";
+                error = AddLine(error,
+                    $"다시 마운트한 {drive} 드라이브가 BitLocker로 잠겨 있어 볼륨을 확장하지 못했습니다. 잠금을 해제한 뒤 볼륨 크기를 확인해 주세요.");
             }
 
             StatusText = error is null ? $"VHDX 공간 회수 완료: {FormatSize(freedBytes)}" : "VHDX 공간 회수 실패";
@@ -122,6 +122,9 @@ public sealed partial class MainViewModel
             RefreshDrives();
             EndOperation();
         }
+
+        // 앞 단계의 오류 문구가 있으면 그 아래 줄에 덧붙입니다
+        static string AddLine(string? error, string line) => error is null ? line : error + "\n" + line;
     }
 
     public async Task<(bool Success, string? Error)> DismountVhdxAsync(DriveCardViewModel card)
