@@ -8,7 +8,7 @@ public sealed class AppFileGuardTests
     [InlineData("/opt/Demo/demo.exe", AppFileVerdict.EntryPoint)]
     [InlineData("/opt/Demo/uninst.exe", AppFileVerdict.EntryPoint)]
     [InlineData("/opt/Demo/core.dll", AppFileVerdict.RuntimeFile)]
-    [InlineData("/opt/Demo/demo.deps.json", AppFileVerdict.RuntimeFile)]
+    [InlineData("/opt/Demo/Demo.Core.deps.json", AppFileVerdict.RuntimeFile)]
     [InlineData("/opt/Demo/Cache/blob.js", AppFileVerdict.Deletable)] // a disposable folder outranks the extension
     [InlineData("/other/cache/x.dll", AppFileVerdict.RuntimeFile)] // ... only inside the install
     [InlineData("/opt/Demo/data.db", AppFileVerdict.Deletable)]

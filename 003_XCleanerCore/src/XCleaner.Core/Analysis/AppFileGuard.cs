@@ -77,8 +77,14 @@ public static class AppFileGuard
         {
             return true;
         }
-        int dot = name.IndexOf('.');
-        return dot >= 0 && RuntimeExtensions.Contains(name[dot..]);
+        for (int dot = name.IndexOf('.'); dot >= 0; dot = name.IndexOf('.', dot + 1))
+        {
+            if (RuntimeExtensions.Contains(name[dot..]))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private static bool IsInDisposableFolder(string fullPath, string installRoot)
