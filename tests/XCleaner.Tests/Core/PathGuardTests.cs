@@ -11,6 +11,7 @@ public sealed class PathGuardTests
     [InlineData("tmp:file.txt", false, false, GuardVerdict.Allowed)]
     [InlineData("tmp:missing.txt", false, false, GuardVerdict.NotFound)]
     [InlineData("tmp:link", false, false, GuardVerdict.ReparsePoint)]
+    [InlineData("tmp:dirlink/inner.txt", false, false, GuardVerdict.ReparsePoint)] // reached through a link
     [InlineData("/", false, false, GuardVerdict.DriveRoot)]
     [InlineData("", false, false, GuardVerdict.Indeterminate)]
     [InlineData("own:clip.mp4", false, false, GuardVerdict.ProtectedSystemPath)]
@@ -46,7 +47,7 @@ public sealed class PathGuardTests
     private static void Prepare(TempDir tmp, TempDir own)
     {
         File.CreateSymbolicLink(Path.Combine(tmp.Root, "link"), tmp.Write("file.txt"));
-        Directory.CreateSymbolicLink(Path.Combine(tmp.Root, "dirlink"), Directory.CreateDirectory(Path.Combine(tmp.Root, "dir")).FullName);
+        Directory.CreateSymbolicLink(Path.Combine(tmp.Root, "dirlink"), Path.GetDirectoryName(tmp.Write("dir/inner.txt"))!);
         own.Write("clip.mp4");
     }
 

@@ -188,6 +188,14 @@ public sealed class PathGuard : IPathGuard
         {
             return GuardVerdict.ReparsePoint;
         }
+        // ... nor may any folder on the way to it be one.
+        for (var parent = Path.GetDirectoryName(full); parent is not null && parent.Length > driveRoot.Length; parent = Path.GetDirectoryName(parent))
+        {
+            if ((TryGetAttributes(parent) & FileAttributes.ReparsePoint) != 0)
+            {
+                return GuardVerdict.ReparsePoint;
+            }
+        }
 
         return GuardVerdict.Allowed;
     }
