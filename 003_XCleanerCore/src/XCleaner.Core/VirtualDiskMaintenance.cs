@@ -175,7 +175,7 @@ public static class VirtualDiskMaintenance
                     output.Contains("Protection On", StringComparison.OrdinalIgnoreCase) ||
                     output.Contains("100%", StringComparison.OrdinalIgnoreCase) ||
                     output.Contains("잠김", StringComparison.OrdinalIgnoreCase) ||
-                    output.Contains("Locked", StringComparison.OrdinalIgnoreCase));
+                    System.Text.RegularExpressions.Regex.IsMatch(output, @"\bLocked\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
         }
         catch
         {
