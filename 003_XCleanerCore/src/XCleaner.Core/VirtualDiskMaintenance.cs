@@ -874,20 +874,22 @@ if ($list.Count -gt 0) {
         }
 
         long freeBytes = 0;
+        long totalBytes = sizeBytes;
         long usedBytes;
         try
         {
             var di = new DriveInfo(driveLetter);
             if (di.IsReady)
             {
-                freeBytes = Math.Max(0L, di.TotalSize - di.AvailableFreeSpace);
+                freeBytes = di.AvailableFreeSpace;
+                totalBytes = di.TotalSize;
             }
         }
         catch
         {
         }
 
-        usedBytes = Math.Max(0L, sizeBytes - freeBytes);
+        usedBytes = Math.Max(0L, totalBytes - freeBytes);
 
         results.Add(new VirtualDiskInfo(
             driveLetter + ":",
