@@ -994,7 +994,7 @@ $dpScript = Join-Path $env:TEMP ""dp_detach_$([guid]::NewGuid().ToString('N')).t
 select vdisk file=""{vhdxPath}""
 detach vdisk
 exit
-'@ | Out-File -FilePath $dpScript -Encoding ascii
+'@ | Out-File -FilePath $dpScript -Encoding unicode
 & diskpart.exe /s $dpScript | Out-Null
 Remove-Item $dpScript -Force -ErrorAction SilentlyContinue
 exit 0
@@ -1129,7 +1129,7 @@ for ($i = 0; $i -lt 6; $i++) {{
             "exit"
         };
 
-        await File.WriteAllLinesAsync(tempScript, lines, Encoding.ASCII, ct);
+        await File.WriteAllLinesAsync(tempScript, lines, Encoding.Unicode, ct);
 
         var psi = new ProcessStartInfo
         {
