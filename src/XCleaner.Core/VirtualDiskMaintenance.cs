@@ -88,7 +88,7 @@ public static class VirtualDiskMaintenance
     /// <summary>
     /// 최소 보호 크기와 현재 크기를 기반으로 동적으로 축소 목표 크기(물리적 한계 대응)를 계산합니다.
     /// 물리적 끝 점유 블록(MFT 등) 침해에 의한 파티션 크기 변경 실패를 방지하기 위해,
-    /// 보호 한계 최소 크기(csMin)에 최소 5GB (또는 5%)의 여유 공간을 더한 크기를 목표로 설정합니다.
+    /// 보호 한계 최소 크기(SizeMin)에 최소 5GB (또는 5%)의 여유 공간을 더한 크기를 목표로 설정합니다.
     /// </summary>
     public static long CalculateShrinkTargetSize(long minSizeBytes, long currentSizeBytes)
     {
@@ -437,7 +437,7 @@ try {{
 
                     int elapsed = (int)defragSw.Elapsed.TotalSeconds;
                     statusProgress?.Report($"[1/2] {dl}: 파일 조각 통합 및 빈 공간 정리 중... ({elapsed}초/15초)");
-                    progress?.Report(15.0 + Math.Min(15.0, (double)elapsed));
+                    progress?.Report(15.0 + Math.Min(15.0, elapsed));
                 }
 
                 if (!defragProc.HasExited)
@@ -585,10 +585,10 @@ try {{
             proc.BeginErrorReadLine();
 
             // 대기 중 백그라운드에서 경과 시간 실시간 출력
-            var defragSw = Stopwatch.StartNew();
+            var totalSw = Stopwatch.StartNew();
             while (!proc.HasExited)
             {
-                int totalElapsed = (int)defragSw.Elapsed.TotalSeconds;
+                int totalElapsed = (int)totalSw.Elapsed.TotalSeconds;
                 int stageElapsed = (int)stageSw.Elapsed.TotalSeconds;
                 string timeStr = totalElapsed >= 60 ? $"{totalElapsed / 60}분 {(totalElapsed % 60):D2}초" : $"{totalElapsed}초";
 
@@ -631,10 +631,10 @@ try {{
             {
                 // Parse released bytes
                 var match = System.Text.RegularExpressions.Regex.Match(allOut, @"OK:(\d+)");
-                long cs = match.Success && long.TryParse(match.Groups[1].Value, out var n) ? n : 0;
-                string s = cs > 0 ? $" ({(double)cs / (1024.0 * 1024 * 1024):F1} GB 할당 해제됨)" : "";
-                statusProgress?.Report($"[1/2] {dl}: 파티션 축소 완료" + s);
-                return (true, cs, null);
+                long releasedBytes = match.Success && long.TryParse(match.Groups[1].Value, out var n) ? n : 0;
+                string releasedNote = releasedBytes > 0 ? $" ({releasedBytes / (1024.0 * 1024 * 1024):F1} GB 할당 해제됨)" : "";
+                statusProgress?.Report($"[1/2] {dl}: 파티션 축소 완료" + releasedNote);
+                return (true, releasedBytes, null);
             }
 
             // Fallback to diskpart if Powershell failed (E.g. locked by other reasons)
@@ -732,7 +732,7 @@ try {{
                 }
             }
 
-            // DiskpartFallback (드라이브에 포커스 후 extend)
+            // Fallback to diskpart (드라이브에 포커스 후 extend)
             string dpExtScript = Path.Combine(Path.GetTempPath(), $"dp_ext_{Guid.NewGuid():N}.txt");
             await File.WriteAllLinesAsync(dpExtScript, new[]
             {
@@ -802,12 +802,10 @@ if ($list.Count -gt 0) {
 }
 ";
 
-            string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
-
             var psi = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -EncodedCommand {encoded}",
+                Arguments = $"-NoProfile -NonInteractive -EncodedCommand {ToEncodedCommand(script)}",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -875,7 +873,6 @@ if ($list.Count -gt 0) {
 
         long freeBytes = 0;
         long totalBytes = sizeBytes;
-        long usedBytes;
         try
         {
             var di = new DriveInfo(driveLetter);
@@ -889,7 +886,7 @@ if ($list.Count -gt 0) {
         {
         }
 
-        usedBytes = Math.Max(0L, totalBytes - freeBytes);
+        long usedBytes = Math.Max(0L, totalBytes - freeBytes);
 
         results.Add(new VirtualDiskInfo(
             driveLetter + ":",
