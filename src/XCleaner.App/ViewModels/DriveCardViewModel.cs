@@ -193,7 +193,7 @@ public sealed class DriveCardViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 점유율 퍼센트 바 프로그래스 색상 (Binding의 동적 분기 제거)
+    /// 점유율 퍼센트 바 프로그래스 색상
     /// </summary>
     public SolidColorBrush UsageBrush
     {
@@ -223,7 +223,7 @@ public sealed class DriveCardViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 뱃지 배경 투명 색상 (Binding의 동적 분기 제거)
+    /// 뱃지 배경 투명 색상
     /// </summary>
     public SolidColorBrush BadgeBackgroundBrush
     {
@@ -254,7 +254,7 @@ public sealed class DriveCardViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 실시간 용량 지표 재검색 및 속성 동기화 (Refresh 구현)
+    /// 실시간 용량 지표 재검색 및 속성 동기화
     /// </summary>
     public void Refresh()
     {

@@ -36,7 +36,7 @@ public sealed partial class MainViewModel
     /// 확인 창이 안내한 순서대로 공간을 회수합니다: 볼륨 축소 → 1. TRIM → 2. 분리 → 3. diskpart 압축 → 4. 재마운트 → 볼륨 확장.
     /// 볼륨을 축소한 뒤에는 중간 단계가 실패해도 다시 연결하고 원래 크기로 확장합니다.
     /// </summary>
-    public async Task<(bool Success, long FreedBytes, string? Output)> OneClickCompactVhdxAsync(DriveCardViewModel card)
+    public async Task<(bool Success, long FreedBytes, string? Error)> OneClickCompactVhdxAsync(DriveCardViewModel card)
     {
         string? vhdxPath = card.VhdxPath;
         string drive = card.DriveLetter;
@@ -155,7 +155,7 @@ public sealed partial class MainViewModel
         }
     }
 
-    public async Task<(bool Success, long FreedBytes, string? Output)> CompactDismountedVhdxAsync(string vhdxPath)
+    public async Task<(bool Success, long FreedBytes, string? Error)> CompactDismountedVhdxAsync(string vhdxPath)
     {
         var (isSafe, _, warning) = VirtualDiskMaintenance.CheckHostDriveSafety(vhdxPath);
         if (!isSafe)
