@@ -13,9 +13,9 @@ public sealed class PathRedactor
     {
         _tokens = knownRoots
             .Where(r => !string.IsNullOrWhiteSpace(r.Path))
-            .Select(r => (Normalize(r.Path), r.Token))
-            .Where(r => r.Item1.Length > 3)
-            .OrderByDescending(r => r.Item1.Length)
+            .Select(r => (Path: Normalize(r.Path), r.Token))
+            .Where(r => r.Path.Length > 3)
+            .OrderByDescending(r => r.Path.Length)
             .ToArray();
     }
 
@@ -97,8 +97,7 @@ public sealed class PathRedactor
         var file = Path.GetFileName(leaf);
         if (file.Length == 0) return "*";
         var extension = Path.GetExtension(file);
-        var scalarLength = extension.Length;
-        if (scalarLength is <= 0 or > 16) return "*";
+        if (extension.Length is <= 0 or > 16) return "*";
         return "*" + extension.ToLowerInvariant();
     }
 
