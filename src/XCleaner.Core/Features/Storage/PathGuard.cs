@@ -75,7 +75,6 @@ public sealed class PathGuard : IPathGuard
         // User-data subtrees: personal files, guarded unless allowUserData is set (old, large Downloads packages excepted).
         _userDataSubtrees = Build(
             SafeFolder(Environment.SpecialFolder.MyDocuments),
-            SafeFolder(Environment.SpecialFolder.MyDocuments),
             SafeFolder(Environment.SpecialFolder.Desktop),
             SafeFolder(Environment.SpecialFolder.DesktopDirectory),
             SafeFolder(Environment.SpecialFolder.MyPictures),
@@ -89,7 +88,7 @@ public sealed class PathGuard : IPathGuard
             Under(userProfile, "Saved Games"),
             Under(userProfile, "Searches"));
 
-        // Case 3: the roots themselves (and everything above them, up to a drive root)
+        // The roots themselves (and everything above them, up to a drive root)
         // are refused even though the folder may be empty.
         _containers = Build(winDir, userProfile,
             SafeFolder(Environment.SpecialFolder.CommonApplicationData),
@@ -167,7 +166,7 @@ public sealed class PathGuard : IPathGuard
             }
         }
 
-        // Case 3: a container root verdict, even if file checks would pass.
+        // A container root verdict, even if file checks would pass.
         foreach (var container in _containers)
         {
             if (string.Equals(full, container, StringComparison.OrdinalIgnoreCase) ||
@@ -177,7 +176,7 @@ public sealed class PathGuard : IPathGuard
             }
         }
 
-        // Case 4: Reparse points last — a junction pointing outward must not take
+        // Reparse points last — a junction pointing outward must not take
         //   us anywhere.
         var attributes = TryGetAttributes(full);
         if (attributes is null)
