@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Windows.Media.Imaging;
 using ZalnoRel.Report.Client;
+using XCleaner.Diagnostics;
 
 namespace XCleaner.App.Views;
 
@@ -81,9 +82,9 @@ public partial class FeedbackDialog : Window
     private void UpdateImageSummary()
     {
         ImageSummary.Text = _images.Count == 0
-            ? $"첨부한 사진 없음 (최대 {3}장)"
-            : $"사진 {_images.Count}장 / {3}장 · {FormatSize(_images.Sum(i => i.SizeBytes))}";
-        AddImageButton.IsEnabled = _sending == null && _images.Count < 3;
+            ? $"첨부한 사진 없음 (최대 {XCleanerReportApi.MaximumImageCount}장)"
+            : $"사진 {_images.Count}장 / {XCleanerReportApi.MaximumImageCount}장 · {FormatSize(_images.Sum(i => i.SizeBytes))}";
+        AddImageButton.IsEnabled = _sending == null && _images.Count < XCleanerReportApi.MaximumImageCount;
     }
 
     private void OnAddImage(object sender, RoutedEventArgs e)
@@ -102,9 +103,9 @@ public partial class FeedbackDialog : Window
 
         foreach (var path in dialog.FileNames)
         {
-            if (_images.Count >= 3)
+            if (_images.Count >= XCleanerReportApi.MaximumImageCount)
             {
-                SetStatus($"사진은 최대 {3}장까지 붙일 수 있습니다.", true);
+                SetStatus($"사진은 최대 {XCleanerReportApi.MaximumImageCount}장까지 붙일 수 있습니다.", true);
                 break;
             }
             if (_images.Any(i => string.Equals(i.Path, path, StringComparison.OrdinalIgnoreCase)))
@@ -116,7 +117,7 @@ public partial class FeedbackDialog : Window
             if (attachment == null)
             {
                 SetStatus(reason, true);
-                App.Log.Write(BinaryLogLevel.Warning, 5002, "Report.Client", "User image rejected before upload");
+                App.Log.Write(BinaryLogLevel.Warning, LogEvents.FeedbackImageRejected, LogCategories.Reporting, "User image rejected before upload");
                 continue;
             }
 
@@ -195,7 +196,7 @@ public partial class FeedbackDialog : Window
         _sending = new CancellationTokenSource();
         SetBusy(true);
         SetStatus("보내는 중…", false);
-        XCleaner.Diagnostics.ReportOutcome outcome;
+        ReportOutcome outcome;
         try
         {
             outcome = await reports.UploadFeedbackAsync(
@@ -217,7 +218,7 @@ public partial class FeedbackDialog : Window
             CopyReceiptButton.Visibility = Visibility.Visible;
             SetStatus(outcome.Message, false);
             SendButton.IsEnabled = false;
-            App.Log.Write(BinaryLogLevel.Information, 5003, "Report.Client", "Feedback sent",
+            App.Log.Write(BinaryLogLevel.Information, LogEvents.FeedbackSent, LogCategories.Reporting, "Feedback sent",
                 new Dictionary<string, string>
                 {
                     ["reportId"] = outcome.ReportId!,
@@ -229,7 +230,7 @@ public partial class FeedbackDialog : Window
         {
             SetStatus(outcome.Message, true);
             SendButton.IsEnabled = true;
-            App.Log.Write(BinaryLogLevel.Warning, 5001, "Report.Client", "Feedback send failed",
+            App.Log.Write(BinaryLogLevel.Warning, LogEvents.FeedbackSendFailed, LogCategories.Reporting, "Feedback send failed",
                 new Dictionary<string, string>
                 {
                     ["canRetry"] = outcome.CanRetry ? "true" : "false",
@@ -274,7 +275,7 @@ public partial class FeedbackDialog : Window
         FeedbackText.IsReadOnly = busy;
         AttachLog.IsEnabled = !busy && _logPath != null && File.Exists(_logPath);
         CancelButton.Content = busy ? "취소" : "닫기";
-        AddImageButton.IsEnabled = !busy && _images.Count < 3;
+        AddImageButton.IsEnabled = !busy && _images.Count < XCleanerReportApi.MaximumImageCount;
     }
 
     private void SetStatus(string text, bool isError)
