@@ -269,9 +269,9 @@ public partial class MainWindow : Window
 
         var drive = ViewModel.SelectedDrive;
         var sizeStr = MainViewModel.FormatSize(ViewModel.RecycleBinBytes);
-        var countStr = ViewModel.RecycleBinCount;
+        var recycleBinCount = ViewModel.RecycleBinCount;
 
-        var message = $"{drive} 드라이브의 휴지통에 보관된 모든 파일({countStr:N0}개, {sizeStr})을 영구 삭제하시겠습니까?\n\n이 작업은 실행 후 되돌릴 수 없습니다.";
+        var message = $"{drive} 드라이브의 휴지통에 보관된 모든 파일({recycleBinCount:N0}개, {sizeStr})을 영구 삭제하시겠습니까?\n\n이 작업은 실행 후 되돌릴 수 없습니다.";
         var confirm = MessageBox.Show(
             this,
             message,
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // 1) 현재 필터 내에서 체크된 항목 (실제로 화면에서 체크하신 항목)
+        // 현재 필터 내에서 체크된 항목 (실제로 화면에서 체크하신 항목)
         var selectedItems = ViewModel.FilteredItems.Where(i => i.IsSelected).ToList();
         if (selectedItems.Count == 0)
         {
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
 
     private void MediaMenuOpen_Click(object sender, RoutedEventArgs e)
     {
-        var item = FindVisualChildMediaItem();
+        var item = GetSelectedMediaItem();
         if (item is not null)
         {
             ViewModel?.OpenMediaFile(item);
@@ -481,14 +481,14 @@ public partial class MainWindow : Window
 
     private void MediaMenuExplorer_Click(object sender, RoutedEventArgs e)
     {
-        var item = FindVisualChildMediaItem();
+        var item = GetSelectedMediaItem();
         if (item is not null)
         {
             ViewModel?.OpenMediaInExplorer(item);
         }
     }
 
-    private MediaItemViewModel? FindVisualChildMediaItem()
+    private MediaItemViewModel? GetSelectedMediaItem()
     {
         if (FindName("MediaGrid") is DataGrid grid)
         {
