@@ -60,7 +60,7 @@ public sealed class DriveScanner
         var totalUnits = ruleCount + topLevelCount;
         int completedUnits = 0;
 
-        // ✅ Throttling: 마지막 보고 시간 및 최소 간격 (100ms)
+        // Throttling: 마지막 보고 시간 및 최소 간격 (100ms)
         long lastReportTimestamp = 0;
         long minIntervalTicks = (long)(Stopwatch.Frequency * 0.1);
 
@@ -114,16 +114,14 @@ public sealed class DriveScanner
         ReportProgress(fullRoot, force: true);
 
         var ruleSetResult = await ruleTask;
-        var rawItems = ruleSetResult.Item1;
-        var ruleInaccessible = ruleSetResult.Item2;
-        inaccessible.AddRange(ruleInaccessible);
+        var items = ruleSetResult.Items;
+        inaccessible.AddRange(ruleSetResult.Inaccessible);
 
         // Apply folder filter to the final items list for Completion Dialog
         if (!string.IsNullOrWhiteSpace(folderFilterPattern))
         {
-            rawItems = rawItems.Where(i => PatternMatcher.MatchesFolderPattern(i.Path, folderFilterPattern)).ToList();
+            items = items.Where(i => PatternMatcher.MatchesFolderPattern(i.Path, folderFilterPattern)).ToList();
         }
-        var items = rawItems;
 
         // --- Assign nested FolderNodes using path-based layout ---
         var nodeMap = new Dictionary<string, FolderNode>(StringComparer.OrdinalIgnoreCase);
@@ -201,24 +199,24 @@ public sealed class DriveScanner
         async Task EnumerateTopDirAsync(DirectoryInfo dir, FolderNode currentParent)
         {
             ct.ThrowIfCancellationRequested();
-            var pattern = _pathGuard.Classify(dir.FullName);
+            var classification = _pathGuard.Classify(dir.FullName);
             var isExcluded = _ruleSet.Rules.Any(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(dir.FullName));
 
             var currentNode = currentParent;
-            var isIgnored = pattern.Zone == CleanupZone.NeverTouch
+            var isIgnored = classification.Zone == CleanupZone.NeverTouch
                             || isExcluded
-                            || CleanupZone.IsSystem(pattern.Zone)
-                            || CleanupZone.IsApp(pattern.Zone)
+                            || CleanupZone.IsSystem(classification.Zone)
+                            || CleanupZone.IsApp(classification.Zone)
                             || PatternMatcher.IsIgnoredByPattern(dir.FullName, folderFilterPattern);
 
             // For deep-drill registry folders (AppData, Developer Caches), drill through without creating node.
             // Exception: if this IS a cleanable target (Zone != NeverTouch && !isExcluded), do NOT drill through!
-            var isDrillable = (pattern.IncludeInDeepDrill || pattern.Zone == CleanupZone.UserDocuments) 
+            var isDrillable = (classification.IncludeInDeepDrill || classification.Zone == CleanupZone.UserDocuments) 
                               && !isExcluded 
-                              && (pattern.Zone == CleanupZone.NeverTouch || pattern.Zone == CleanupZone.Unknown);
-            var isTrivial = dir.LinkTarget is not null;
+                              && (classification.Zone == CleanupZone.NeverTouch || classification.Zone == CleanupZone.Unknown);
+            var isLink = dir.LinkTarget is not null;
 
-            var skipNode = isIgnored || (isDrillable && !isTrivial);
+            var skipNode = isIgnored || (isDrillable && !isLink);
 
             if (!skipNode)
             {
@@ -242,13 +240,13 @@ public sealed class DriveScanner
 
                     if (entry is DirectoryInfo child)
                     {
-                        var childPattern = _pathGuard.Classify(child.FullName);
+                        var childClassification = _pathGuard.Classify(child.FullName);
                         var childIsExcluded = _ruleSet.Rules.Any(r => r.Zone == CleanupZone.Excluded && r.PathPattern.IsMatch(child.FullName));
 
-                        var routeToParent = childPattern.Zone == CleanupZone.NeverTouch 
+                        var routeToParent = childClassification.Zone == CleanupZone.NeverTouch 
                                             || childIsExcluded 
-                                            || CleanupZone.IsSystem(childPattern.Zone) 
-                                            || (CleanupZone.IsApp(childPattern.Zone) && string.IsNullOrWhiteSpace(folderFilterPattern))
+                                            || CleanupZone.IsSystem(childClassification.Zone) 
+                                            || (CleanupZone.IsApp(childClassification.Zone) && string.IsNullOrWhiteSpace(folderFilterPattern))
                                             || PatternMatcher.IsIgnoredByPattern(child.FullName, folderFilterPattern);
 
                         if (routeToParent)
@@ -256,12 +254,12 @@ public sealed class DriveScanner
                             continue;
                         }
 
-                        var childIsDrillable = (childPattern.IncludeInDeepDrill || childPattern.Zone == CleanupZone.UserDocuments) 
+                        var childIsDrillable = (childClassification.IncludeInDeepDrill || childClassification.Zone == CleanupZone.UserDocuments) 
                                                && !childIsExcluded 
-                                               && (childPattern.Zone == CleanupZone.NeverTouch || childPattern.Zone == CleanupZone.Unknown);
-                        var childIsTrivial = child.LinkTarget is not null;
+                                               && (childClassification.Zone == CleanupZone.NeverTouch || childClassification.Zone == CleanupZone.Unknown);
+                        var childIsLink = child.LinkTarget is not null;
 
-                        if (childIsDrillable && !childIsTrivial)
+                        if (childIsDrillable && !childIsLink)
                         {
                             await EnumerateTopDirAsync(child, currentNode);
                         }
