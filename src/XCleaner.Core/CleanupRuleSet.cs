@@ -444,10 +444,10 @@ public sealed class CleanupRuleSet
             return ValueTask.CompletedTask;
         });
 
-        var isTargetSystemDrive = string.IsNullOrWhiteSpace(targetRoot) ||
+        var isTargetDriveRoot = string.IsNullOrWhiteSpace(targetRoot) ||
                                   string.Equals(Path.GetPathRoot(targetRoot)?.TrimEnd('\\'), targetRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
 
-        if (OperatingSystem.IsWindows() && isTargetSystemDrive)
+        if (OperatingSystem.IsWindows() && isTargetDriveRoot)
         {
             try
             {

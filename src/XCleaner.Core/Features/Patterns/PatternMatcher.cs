@@ -99,8 +99,8 @@ public static class PatternMatcher
         // Fall back to a regex treatment for anything the simple matcher rejects.
         try
         {
-            var escaped = "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
-            return Regex.IsMatch(text, escaped, RegexOptions.IgnoreCase);
+            var regex = "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+            return Regex.IsMatch(text, regex, RegexOptions.IgnoreCase);
         }
         catch
         {
