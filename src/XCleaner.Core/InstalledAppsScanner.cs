@@ -120,7 +120,7 @@ public static class InstalledAppsScanner
         }
 
         var matcher = AppFileGuard.CreateMatcher(folder, mainExecutable: null,
-            uninstallTarget: UninstallerPath(app.UninstallString));
+            uninstallTarget: ExecutablePath(app.UninstallString));
         var largest = new PriorityQueue<FileInfo, long>(); // 가장 작은 것이 먼저 빠지는 힙
         long total = 0, deletable = 0;
         int count = 0;
@@ -208,8 +208,8 @@ public static class InstalledAppsScanner
         string location = new[]
         {
             explicitLocation,
-            Path.GetDirectoryName(UninstallerPath(Text("DisplayIcon"))) ?? string.Empty,
-            Path.GetDirectoryName(UninstallerPath(Text("UninstallString"))) ?? string.Empty
+            Path.GetDirectoryName(ExecutablePath(Text("DisplayIcon"))) ?? string.Empty,
+            Path.GetDirectoryName(ExecutablePath(Text("UninstallString"))) ?? string.Empty
         }.FirstOrDefault(IsAppFolder) ?? string.Empty;
 
         return new InstalledAppInfo
@@ -229,7 +229,7 @@ public static class InstalledAppsScanner
     }
 
     /// <summary>명령줄(또는 "경로,아이콘 번호")의 실행 파일 경로입니다. msiexec는 프로그램의 파일이 아니므로 빈 문자열입니다.</summary>
-    private static string UninstallerPath(string commandLine)
+    private static string ExecutablePath(string commandLine)
     {
         string file = AppUninstaller.ParseCommandLine(commandLine).FileName;
         return Path.GetFileNameWithoutExtension(file).Equals("msiexec", StringComparison.OrdinalIgnoreCase)
