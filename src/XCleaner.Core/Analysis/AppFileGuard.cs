@@ -73,10 +73,6 @@ public static class AppFileGuard
         {
             return false;
         }
-        if (RuntimeExtensions.Contains(Path.GetExtension(name)))
-        {
-            return true;
-        }
         for (int dot = name.IndexOf('.'); dot >= 0; dot = name.IndexOf('.', dot + 1))
         {
             if (RuntimeExtensions.Contains(name[dot..]))
