@@ -477,7 +477,7 @@ public sealed class CleanupRuleSet
                     }
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // Ignore recycle bin enumeration failures
             }
@@ -496,7 +496,7 @@ public sealed class CleanupRuleSet
                     }
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // Ignore project artifact scanning exceptions
             }

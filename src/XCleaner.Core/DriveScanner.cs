@@ -190,7 +190,7 @@ public sealed class DriveScanner
                     ReportProgress(dir.FullName);
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // Ignore inaccessible root access errors during enumeration; ruleTask emits DirectoryInaccessible
             }

@@ -34,6 +34,21 @@ public sealed class DriveScannerTests
     }
 
     [Fact]
+    public async Task RuleSet_CancelledDuringBuildOutputScan_Throws()
+    {
+        using var root = new TempDir();
+        foreach (var project in new[] { "a", "b" })
+        {
+            root.Write(project + "/package.json");
+            root.Write(project + "/node_modules/x.js");
+        }
+        using var cts = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CleanupRuleSet([])
+            .EvaluateAsync(new PathGuard(), onItemFound: _ => cts.Cancel(), targetRoot: root.Root, ct: cts.Token));
+    }
+
+    [Fact]
     public async Task Scan_MissingRoot_Throws()
     {
         var scanner = new DriveScanner(new PathGuard(), new CleanupRuleSet([]));
