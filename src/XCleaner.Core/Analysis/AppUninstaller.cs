@@ -53,6 +53,12 @@ public static class AppUninstaller
             }
 
             await process.WaitForExitAsync(ct);
+            // 3010, 1641: Windows Installer가 다시 시작이 필요하다고 알리는 성공 코드입니다
+            if (process.ExitCode is not (0 or 3010 or 1641))
+            {
+                return (false, $"언인스톨러가 취소되었거나 실패했습니다 (종료 코드 {process.ExitCode}).");
+            }
+
             return (true, null);
         }
         catch (OperationCanceledException)
