@@ -671,6 +671,12 @@ try {{
             {
             }
 
+            if (dpProc is not { ExitCode: 0 })
+            {
+                string psError = errorSb.ToString().Trim();
+                return (false, 0, "파티션 축소 실패: " + (psError.Length > 0 ? psError : "diskpart shrink도 실패했습니다."));
+            }
+
             statusProgress?.Report($"[1/2] {dl}: 파티션 축소 완료");
             return (true, 0, null);
         }
@@ -761,6 +767,11 @@ try {{
             }
             catch
             {
+            }
+
+            if (dpProc is not { ExitCode: 0 })
+            {
+                return (false, dpProc is null ? "diskpart 프로세스를 시작할 수 없습니다." : $"diskpart extend 종료 코드: {dpProc.ExitCode}");
             }
 
             return (true, null);
@@ -994,7 +1005,7 @@ exit
 '@ | Out-File -FilePath $dpScript -Encoding unicode
 & diskpart.exe /s $dpScript | Out-Null
 Remove-Item $dpScript -Force -ErrorAction SilentlyContinue
-exit 0
+exit $LASTEXITCODE
 ";
 
         var psi = new ProcessStartInfo
@@ -1012,6 +1023,10 @@ exit 0
             if (proc is not null)
             {
                 await proc.WaitForExitAsync(ct);
+                if (proc.ExitCode != 0)
+                {
+                    return (false, $"diskpart detach 종료 코드: {proc.ExitCode}");
+                }
             }
 
             // 분리 후 파일 핸들 해제를 보장하기 위해 배타적 액세스를 최대 5초간 대기
