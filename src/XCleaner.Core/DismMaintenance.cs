@@ -109,7 +109,17 @@ public static class DismMaintenance
 
             Task<string> stdout = proc.StandardOutput.ReadToEndAsync(ct);
             Task<string> stderr = proc.StandardError.ReadToEndAsync(ct);
-            await proc.WaitForExitAsync(ct);
+            try
+            {
+                await proc.WaitForExitAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                // 취소하면 dism.exe와 그 하위 프로세스도 멈춥니다. 그대로 두면 저장소를 계속 고칩니다
+                proc.Kill(entireProcessTree: true);
+                throw;
+            }
+
             return (proc.ExitCode, await stdout + await stderr);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
